@@ -93,7 +93,10 @@ namespace ipfilter.Tests
         public void Dispose()
         {
             if (!server.HasExited)
+            {
                 server.Kill();
+                server.WaitForExit();
+            }
         }
     }
 }
