@@ -286,7 +286,7 @@ namespace ipfilter
         {
             try
             {
-                Process[] mPros = Process.GetProcessesByName(exe);
+                Process[] mPros = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exe));
                 foreach (Process item in mPros)
                 {
                     item.Kill();

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -11,10 +12,14 @@ namespace ipfilter.Tests
         {
             string served = Stubs.ServedFolder();
             string dir = Stubs.NewFolder();
+            string clientProgram = Path.Combine(dir, "BCIpFilter");
+            File.Copy("/bin/sleep", clientProgram);
+            Process client = Process.Start(clientProgram, "300");
             int port = Stubs.FreePort();
             using (NetbarServerProcess server = new NetbarServerProcess(port, served))
             {
                 string output = Stubs.RunHost(dir, port);
+                Assert.True(client.WaitForExit(5000));
                 Assert.Contains("taskupdate TaskRecord", output);
                 Assert.Contains("bcupdate started", output);
                 Assert.DoesNotContain("Status", output);
