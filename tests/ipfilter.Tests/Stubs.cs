@@ -35,15 +35,6 @@ namespace ipfilter.Tests
             return dir;
         }
 
-        public static int FreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         public static Process StartMono(string exe, string args, string dir)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", exe + " " + args);
@@ -55,16 +46,25 @@ namespace ipfilter.Tests
         }
 
         /// <summary>
-        /// 在dir里放一份驱动类示例的构建输出并运行它，返回它的输出
+        /// 在dir里放一份驱动类示例的构建输出，对着服务served目录的网吧服务端运行它；
+        /// 返回它的输出，requests为服务端收到的请求
         /// </summary>
-        public static string RunHost(string dir, int port)
+        public static string RunHost(string dir, string served, out string requests)
         {
             foreach (string file in new[] { "EggHost.exe", "ipfilter.dll", "Sdp.InterfaceFramework.Common.dll", "bcupdate.exe" })
                 File.Copy(Path.Combine(BuildDir, file), Path.Combine(dir, file), true);
-            Process host = StartMono("EggHost.exe", "127.0.0.1:" + port, dir);
-            if (!host.WaitForExit(120000))
-                host.Kill();
-            return host.StandardOutput.ReadToEnd();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            using (NetbarServerProcess server = new NetbarServerProcess(port, served))
+            {
+                Process host = StartMono("EggHost.exe", "127.0.0.1:" + port, dir);
+                if (!host.WaitForExit(120000))
+                    host.Kill();
+                requests = server.Requests();
+                return host.StandardOutput.ReadToEnd();
+            }
         }
     }
 

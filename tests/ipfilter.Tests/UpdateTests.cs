@@ -15,26 +15,19 @@ namespace ipfilter.Tests
             string clientProgram = Path.Combine(dir, "BCIpFilter");
             File.Copy("/bin/sleep", clientProgram);
             Process client = Process.Start(clientProgram, "300");
-            int port = Stubs.FreePort();
-            using (NetbarServerProcess server = new NetbarServerProcess(port, served))
-            {
-                string output = Stubs.RunHost(dir, port);
-                Assert.True(client.WaitForExit(5000));
-                Assert.Contains("taskupdate TaskRecord", output);
-                Assert.Contains("bcupdate started", output);
-                Assert.DoesNotContain("Status", output);
-                Assert.Equal(File.ReadAllBytes(Stubs.BarClient), File.ReadAllBytes(Path.Combine(dir, "FileLib", "barclient.exe")));
-                Assert.Equal(DateTime.Now.Date.ToShortDateString(), File.ReadAllText(Path.Combine(dir, "FileLib", "4.txt")));
-                Assert.Contains("request V BarClient.exe", server.Requests());
-            }
+            string requests;
+            string output = Stubs.RunHost(dir, served, out requests);
+            Assert.True(client.WaitForExit(5000));
+            Assert.Contains("taskupdate TaskRecord", output);
+            Assert.Contains("bcupdate started", output);
+            Assert.DoesNotContain("Status", output);
+            Assert.Equal(File.ReadAllBytes(Stubs.BarClient), File.ReadAllBytes(Path.Combine(dir, "FileLib", "barclient.exe")));
+            Assert.Equal(DateTime.Now.Date.ToShortDateString(), File.ReadAllText(Path.Combine(dir, "FileLib", "4.txt")));
+            Assert.Contains("request V BarClient.exe", requests);
 
-            port = Stubs.FreePort();
-            using (NetbarServerProcess server = new NetbarServerProcess(port, served))
-            {
-                string output = Stubs.RunHost(dir, port);
-                Assert.Contains("Status Stop", output);
-                Assert.DoesNotContain("request", server.Requests());
-            }
+            output = Stubs.RunHost(dir, served, out requests);
+            Assert.Contains("Status Stop", output);
+            Assert.DoesNotContain("request", requests);
         }
     }
 
@@ -45,14 +38,11 @@ namespace ipfilter.Tests
         {
             string dir = Stubs.NewFolder();
             File.Copy(Stubs.BarClient, Path.Combine(dir, "barclient.exe"));
-            int port = Stubs.FreePort();
-            using (NetbarServerProcess server = new NetbarServerProcess(port, Stubs.ServedFolder()))
-            {
-                string output = Stubs.RunHost(dir, port);
-                Assert.Contains("Status Stop", output);
-                Assert.DoesNotContain("bcupdate started", output);
-                Assert.Contains("request V BarClient.exe", server.Requests());
-            }
+            string requests;
+            string output = Stubs.RunHost(dir, Stubs.ServedFolder(), out requests);
+            Assert.Contains("Status Stop", output);
+            Assert.DoesNotContain("bcupdate started", output);
+            Assert.Contains("request V BarClient.exe", requests);
         }
     }
 
