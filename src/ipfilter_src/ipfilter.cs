@@ -170,7 +170,7 @@ namespace ipfilter
                 DirectoryInfo DI = new DirectoryInfo(filePath);
                 System.Security.AccessControl.DirectorySecurity acl = DI.GetAccessControl();
                 acl.RemoveAccessRuleAll(new FileSystemAccessRule("Everyone",FileSystemRights.FullControl, AccessControlType.Deny));
-                acl.AddAccessRule(new FileSystemAccessRule("Everyone",FileSystemRights.FullControl, AccessControlType.Allow));
+                acl.AddAccessRule(new FileSystemAccessRule("Everyone",FileSystemRights.ReadAndExecute, AccessControlType.Allow));
                 DI.SetAccessControl(acl);
             }
             catch { }
