@@ -319,7 +319,7 @@ namespace ipfilter
             byte[] data = new byte[100];
             data[index] = Convert.ToByte('V');//下载文件消息类型
             index++;
-            byte[] by = System.Text.Encoding.Default.GetBytes(fileName); ;
+            byte[] by = System.Text.Encoding.Default.GetBytes(fileName);
             int len = by.Length;
             byte[] lenBy = BitConverter.GetBytes(len);
             Array.Copy(lenBy, 0, data, index, 4);
@@ -395,7 +395,6 @@ namespace ipfilter
             long rev = 0;
             FileStream fs = new FileStream(localPath,FileMode.Create, FileAccess.Write);
             byte[] buffer = new byte[sizeEveryPackage];
-            bool result = false;
             while (true)
             {
                 if (len - getlen < sizeEveryPackage)
@@ -426,14 +425,12 @@ namespace ipfilter
                 {
                     File.Delete(localPath);
                 }
-                result = false;
+                return false;
             }
             else
             {
                 return true;
             }
-            return result;
-
         }
         /// <summary>
         /// 驱动类停止接口方法。
