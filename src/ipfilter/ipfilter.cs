@@ -598,8 +598,8 @@ namespace ipfilter
         /// </summary>
         public void setPackageLen()
         {
-            UInt16 index = 1;
-            System.Array.Copy(BitConverter.GetBytes(index), 0, m_buf, 0, 2);
+            UInt16 number = 1;
+            System.Array.Copy(BitConverter.GetBytes(number), 0, m_buf, 0, 2);
             m_buf[2] = m_buf[5];
             UInt16 di = (UInt16)(m_ibuf - 3);
             System.Array.Copy(BitConverter.GetBytes(di), 0, m_buf, 3, 2);
